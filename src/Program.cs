@@ -68,7 +68,7 @@ namespace StudyGuard
                 }
                 if (needActivation)
                 {
-                    using (var form = new LicenseForm(allowCancel: false))
+                    using (var form = new LicenseForm(manageMode: false))
                     {
                         form.StartPosition = FormStartPosition.CenterScreen;
                         var dr = form.ShowDialog();
@@ -80,7 +80,7 @@ namespace StudyGuard
             {
                 try
                 {
-                    using (var form = new LicenseForm(allowCancel: false))
+                    using (var form = new LicenseForm(manageMode: false))
                     {
                         if (form.ShowDialog() != DialogResult.OK) return;
                     }

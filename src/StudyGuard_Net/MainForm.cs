@@ -575,11 +575,11 @@ namespace KidFilter
                 if (wl)
                 {
                     PolicyManager.ClearUrlPolicies();
-                    WhitelistProxy.EnableAllowOnly(entries);
+                    PacManager.ApplyWhitelist(entries);
                 }
                 else
                 {
-                    WhitelistProxy.Disable();
+                    PacManager.Disable();
                     List<string> toBlock = CollectBlockDomainsFromState();
                     PolicyManager.ApplyUrlBlocklist(toBlock);
                 }
@@ -802,7 +802,7 @@ namespace KidFilter
             DialogResult dr = MessageBox.Show("全解除を実行します。\n・ブラウザのURLポリシーを削除\n・PACを無効化\n・保存データを削除\nよろしいですか？", "StudyGuard - 全解除", MessageBoxButtons.OKCancel);
             if (dr != DialogResult.OK) return;
             try { PolicyManager.ResetAllPolicies(); } catch { }
-            try { WhitelistProxy.Disable(); } catch { }
+            try { PacManager.Disable(); } catch { }
             StateStore.Reset(); state = new AppState(); LoadState(); RefreshLists(); LoadWhitelistState(); UpdateModeUi();
             MessageBox.Show("全解除しました。\n\n※Chrome/Edge を再起動してください。", "StudyGuard");
         }
