@@ -12,7 +12,7 @@ namespace StudyGuard
 {
     public class RecoverPinForm : Form
     {
-        private const string BASE = "https://licensing.example/studyguard/lic/";
+        private static string BASE => Environment.GetEnvironmentVariable("STUDYGUARD_LIC_BASE") ?? "https://licensing.example/studyguard/lic/";
         private TextBox txtEmail, txtCode;
         private Button btnSend, btnVerify;
         private Label lblMsg;
@@ -81,7 +81,7 @@ namespace StudyGuard
             lblMsg.Text = "送信中...";
             try
             {
-                var url = "https://licensing.example/studyguard/lic/pin_start.php";
+                var url = BASE + "pin_start.php";
                 var nv = new NameValueCollection();
                 nv["email"] = (txtEmail.Text ?? "").Trim();
                 nv["machine"] = GetMachineId();
@@ -113,7 +113,7 @@ namespace StudyGuard
             lblMsg.Text = "認証中...";
             try
             {
-                var url = "https://licensing.example/studyguard/lic/pin_verify.php";
+                var url = BASE + "pin_verify.php";
                 var nv = new NameValueCollection();
                 nv["email"] = (txtEmail.Text ?? "").Trim();
                 nv["machine"] = GetMachineId();

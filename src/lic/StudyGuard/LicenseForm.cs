@@ -8,7 +8,7 @@ namespace StudyGuard
 {
     public class LicenseForm : Form
     {
-        private const string BASE = "https://license-server.example/studyguard/lic/";
+        private static string BASE => Environment.GetEnvironmentVariable("STUDYGUARD_LIC_BASE") ?? "https://license-server.example/studyguard/lic/";
         private TextBox txtEmail, txtCode;
         private Label lblStatus, lblMsg;
         private Button btnTrial, btnOffline, btnClose;
@@ -317,7 +317,7 @@ private Button CreateSecondaryButton(string text)
                         try { form["device_id"] = LicenseManager.GetMachineId(); }
                         catch { form["device_id"] = Environment.MachineName; }
 
-                        const string ENDPOINT = "https://license-server.example/studyguard/lic/activate.php";
+                        string ENDPOINT = BASE + "activate.php";
 
                         string body;
                         try
