@@ -4,7 +4,7 @@
 //   pin_start.php  makes a random 6-digit code for the posted email and machine, good for 10 minutes,
 //                  and "mails" it by printing the address and the code on its own output.
 //   pin_verify.php accepts only the last code made for that email and machine, before it runs out, once.
-// Start: mono LicenseServerStub.exe <port>, then run StudyGuard with STUDYGUARD_LIC_BASE=http://127.0.0.1:<port>/
+// Start: mono LicenseServerStub.exe <port>, then point StudyGuard at http://127.0.0.1:<port>/studyguard/lic/ (HKLM\SOFTWARE\StudyGuard LicBase)
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;

@@ -147,11 +147,12 @@ namespace StudyGuard.Tests
     }
 
     // The licence and PIN-recovery server stand-in (stubs/LicenseServerStub), run as the README runs it,
-    // with STUDYGUARD_LIC_BASE pointing the forms at it.
+    // with the machine setting HKLM\SOFTWARE\StudyGuard LicBase pointing the forms at it.
     public sealed class StubServer : IDisposable
     {
         private readonly Process _process;
         private readonly List<string> _output = new List<string>();
+        private const string Setting = @"SOFTWARE\StudyGuard";
 
         public StubServer()
         {
@@ -166,7 +167,7 @@ namespace StudyGuard.Tests
             _process.OutputDataReceived += (s, e) => { lock (_output) if (e.Data != null) _output.Add(e.Data); };
             _process.BeginOutputReadLine();
             for (int i = 0; i < 100 && Lines().Length == 0; i++) Thread.Sleep(100);
-            Environment.SetEnvironmentVariable("STUDYGUARD_LIC_BASE", "http://127.0.0.1:" + port + "/studyguard/lic/");
+            using (var key = Registry.LocalMachine.CreateSubKey(Setting)) key.SetValue("LicBase", "http://127.0.0.1:" + port + "/studyguard/lic/");
         }
 
         public string[] Lines() { lock (_output) return _output.ToArray(); }
@@ -179,7 +180,7 @@ namespace StudyGuard.Tests
 
         public void Dispose()
         {
-            Environment.SetEnvironmentVariable("STUDYGUARD_LIC_BASE", null);
+            Registry.LocalMachine.DeleteSubKeyTree(Setting, false);
             _process.Kill();
         }
     }

@@ -12,7 +12,7 @@ namespace StudyGuard
 {
     public class RecoverPinForm : Form
     {
-        private static string BASE => Environment.GetEnvironmentVariable("STUDYGUARD_LIC_BASE") ?? "https://licensing.example/studyguard/lic/";
+        private static string BASE => Microsoft.Win32.Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\StudyGuard", "LicBase", null) as string ?? "https://licensing.example/studyguard/lic/";
         private TextBox txtEmail, txtCode;
         private Button btnSend, btnVerify;
         private Label lblMsg;

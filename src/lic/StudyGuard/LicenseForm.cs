@@ -8,7 +8,7 @@ namespace StudyGuard
 {
     public class LicenseForm : Form
     {
-        private static string BASE => Environment.GetEnvironmentVariable("STUDYGUARD_LIC_BASE") ?? "https://license-server.example/studyguard/lic/";
+        private static string BASE => Microsoft.Win32.Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\StudyGuard", "LicBase", null) as string ?? "https://license-server.example/studyguard/lic/";
         private TextBox txtEmail, txtCode;
         private Label lblStatus, lblMsg;
         private Button btnTrial, btnOffline, btnClose;
