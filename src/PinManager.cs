@@ -32,7 +32,7 @@ namespace StudyGuard
                 var d = ser.Deserialize<PinData>(json);
                 return d != null && !string.IsNullOrEmpty(d.Hash) && !string.IsNullOrEmpty(d.Salt);
             }
-            catch { return false; }
+            catch { return true; } // 読めないPINファイルは「未設定」扱いにしない
         }
 
         public static bool SetPin(string pin, string emailIfAny)

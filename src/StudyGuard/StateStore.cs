@@ -195,14 +195,10 @@ namespace KidFilter
         private static void SetBrowserProxySettingsJson(string url)
         {
             string json = "{\"ProxyMode\":\"pac_script\",\"ProxyPacUrl\":\"" + url.Replace("\\", "/") + "\"}";
-            try
-            {
-                using (var ch = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\Policies\Google\Chrome"))
-                { if (ch != null) ch.SetValue("ProxySettings", json, Microsoft.Win32.RegistryValueKind.String); }
-                using (var eg = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\Policies\Microsoft\Edge"))
-                { if (eg != null) eg.SetValue("ProxySettings", json, Microsoft.Win32.RegistryValueKind.String); }
-            }
-            catch { }
+            using (var ch = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\Policies\Google\Chrome"))
+            { if (ch != null) ch.SetValue("ProxySettings", json, Microsoft.Win32.RegistryValueKind.String); }
+            using (var eg = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\Policies\Microsoft\Edge"))
+            { if (eg != null) eg.SetValue("ProxySettings", json, Microsoft.Win32.RegistryValueKind.String); }
         }
 
         private static void ClearBrowserProxySettingsJson()
@@ -328,7 +324,7 @@ namespace KidFilter
             foreach (var d in list)
             {
                 // 完全一致＋サブドメイン一致
-                sb.AppendLine("  if (dnsDomainIs(h, \"" + d + "\") || shExpMatch(h, \"*." + d + "\")) return \"DIRECT\";");
+                sb.AppendLine("  if (h == \"" + d + "\" || shExpMatch(h, \"*." + d + "\")) return \"DIRECT\";");
             }
             // 明示的に 0.0.0.0 を返して到達不能（ネットが見える状態でも繋がらない）
             sb.AppendLine("  return \"" + STRICT_BLOCK + "\";");
@@ -353,7 +349,7 @@ namespace KidFilter
             sb.AppendLine("  var h = host.toLowerCase();");
             foreach (var d in list)
             {
-                sb.AppendLine("  if (dnsDomainIs(h, \"" + d + "\") || shExpMatch(h, \"*." + d + "\")) return \"" + STRICT_BLOCK + "\";");
+                sb.AppendLine("  if (h == \"" + d + "\" || shExpMatch(h, \"*." + d + "\")) return \"" + STRICT_BLOCK + "\";");
             }
             sb.AppendLine("  return \"DIRECT\";");
             sb.AppendLine("}");
@@ -363,27 +359,23 @@ namespace KidFilter
         // PACファイル配置＋WinINETによる適用・更新を共通化
         private static void ApplyPac(string pac)
         {
-            try
-            {
-                File.WriteAllText(PacPath(), pac, System.Text.Encoding.UTF8);
-                string url = "file:///" + PacPath().Replace("\\", "/");
+            File.WriteAllText(PacPath(), pac, System.Text.Encoding.UTF8);
+            string url = "file:///" + PacPath().Replace("\\", "/");
 
-                using (var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(
-                    @"Software\Microsoft\Windows\CurrentVersion\Internet Settings"))
+            using (var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(
+                @"Software\Microsoft\Windows\CurrentVersion\Internet Settings"))
+            {
+                if (key != null)
                 {
-                    if (key != null)
-                    {
-                        key.SetValue("AutoConfigURL", url, Microsoft.Win32.RegistryValueKind.String);
-                        // PACを効かせる場合はプロキシを無効化（誤爆回避）
-                        key.SetValue("ProxyEnable", 0, Microsoft.Win32.RegistryValueKind.DWord);
-                        key.DeleteValue("ProxyServer", false);
-                    }
+                    key.SetValue("AutoConfigURL", url, Microsoft.Win32.RegistryValueKind.String);
+                    // PACを効かせる場合はプロキシを無効化（誤爆回避）
+                    key.SetValue("ProxyEnable", 0, Microsoft.Win32.RegistryValueKind.DWord);
+                    key.DeleteValue("ProxyServer", false);
                 }
-                // OS側（WinINET）へも即時適用＆ブラウザPolicyに直接記録
-                ForceEnablePacViaWinInet(url);
-                SetBrowserProxySettingsJson(url);
             }
-            catch { }
+            // OS側（WinINET）へも即時適用＆ブラウザPolicyに直接記録
+            ForceEnablePacViaWinInet(url);
+            SetBrowserProxySettingsJson(url);
         }
     }
 }

@@ -450,8 +450,9 @@ namespace KidFilter
                         }
                     }
                 }
-                using(SolidBrush t = new SolidBrush(Color.FromArgb(15,23,42))) {
-                    e.Graphics.DrawString(title, new Font("Yu Gothic UI",10f,FontStyle.Bold), t, new PointF(16,10));
+                using(SolidBrush t = new SolidBrush(Color.FromArgb(15,23,42)))
+                using(Font f = new Font("Yu Gothic UI",10f,FontStyle.Bold)) {
+                    e.Graphics.DrawString(title, f, t, new PointF(16,10));
                 }
             };
             return p;
@@ -544,7 +545,7 @@ namespace KidFilter
             {
                 string key = Convert.ToString(listSites.Items[i]);
                 if (string.IsNullOrWhiteSpace(key)) continue;
-                if (key.StartsWith("[custom]")) continue; // skip custom display rows
+                if (key.StartsWith("[custom]")) { state.CustomBlockMap[key.Substring("[custom] ".Length)] = listSites.GetItemChecked(i); continue; } // custom display rows -> CustomBlockMap
                 bool isChecked = listSites.GetItemChecked(i);
                 newMap[key] = isChecked;
             }
@@ -557,6 +558,7 @@ namespace KidFilter
             UpdateStateFromUI();
             SaveState();
 
+            bool applied = true;
             try
             {
                 PolicyManager.ApplySafeSearchPolicy(state.ForceSafeSearch);
@@ -564,7 +566,7 @@ namespace KidFilter
                 try { PolicyManager.SetEdgeInPrivateDisabled(chkEdgeNoInPrivate.Checked); } catch { }
                 try { PolicyManager.SetChromeIncognitoDisabled(chkChromeNoIncognito.Checked); } catch { }
             }
-            catch { }
+            catch (Exception ex) { applied = false; MessageBox.Show("適用エラー: " + ex.Message, "StudyGuard"); }
 
             try
             {
@@ -584,9 +586,9 @@ namespace KidFilter
                     PolicyManager.ApplyUrlBlocklist(toBlock);
                 }
             }
-            catch (Exception ex) { MessageBox.Show("適用エラー: " + ex.Message, "StudyGuard"); }
+            catch (Exception ex) { applied = false; MessageBox.Show("適用エラー: " + ex.Message, "StudyGuard"); }
 
-            MessageBox.Show("設定を保存・適用しました。\n\n※Chrome/Edge を一度閉じて開き直してください。", "StudyGuard");
+            if (applied) MessageBox.Show("設定を保存・適用しました。\n\n※Chrome/Edge を一度閉じて開き直してください。", "StudyGuard");
         }
 
         private List<string> CollectBlockDomainsFromState()
@@ -659,8 +661,8 @@ namespace KidFilter
         private void SaveWhitelistState(bool enabled)
         {
             try { Directory.CreateDirectory(GetWLDir()); } catch { }
-            try { File.WriteAllText(GetWLPath(), string.Join(Environment.NewLine, CollectWhitelistList().ToArray())); } catch { }
-            try { if (enabled) File.WriteAllText(GetWLEnableFlag(), "on"); else if (File.Exists(GetWLEnableFlag())) File.Delete(GetWLEnableFlag()); } catch { }
+            File.WriteAllText(GetWLPath(), string.Join(Environment.NewLine, CollectWhitelistList().ToArray()));
+            if (enabled) File.WriteAllText(GetWLEnableFlag(), "on"); else if (File.Exists(GetWLEnableFlag())) File.Delete(GetWLEnableFlag());
         }
 
         private List<string> CollectWhitelistList()

@@ -71,11 +71,33 @@ namespace StudyGuard.Tests
             var expected = new[] { "games.example.com", "www.games.example.com", "www.youtu.be", "www.youtube.com", "youtu.be", "youtube.com" };
             Assert.Equal(expected, Blocklist(Chrome));
             Assert.Equal(expected, Blocklist(Edge));
-            using (var again = new MainForm())
+            using (var again = Shown(new MainForm()))
             {
                 var sites = Field<CheckedListBox>(again, "listSites");
                 Assert.True(sites.GetItemChecked(sites.Items.IndexOf("YouTube")));
+                sites.SetItemChecked(sites.Items.IndexOf("[custom] games.example.com"), false);
+                Apply(again);
             }
+            Assert.Equal(new[] { "www.youtu.be", "www.youtube.com", "youtu.be", "youtube.com" }, Blocklist(Chrome));
+        }
+
+        [Fact]
+        public void AFailedPolicyWriteIsReportedAndNotShownAsApplied()
+        {
+            string chromeKey = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".mono/registry/CurrentUser/software/policies/google/chrome");
+            Directory.CreateDirectory(Path.GetDirectoryName(chromeKey));
+            File.WriteAllText(chromeKey, "");   // a file where the key's folder belongs: every write to the key fails
+            try
+            {
+                using (var main = Shown(new MainForm()))
+                {
+                    Find<CheckBox>(main, BrowserBoxes[0]).Checked = true;
+                    var d = Dialogs.During(() => Click(main, "適用して保存"));
+                    Assert.StartsWith("適用エラー: ", d.Messages.First());
+                    Assert.DoesNotContain(d.Messages, m => m.StartsWith("設定を保存・適用しました。"));
+                }
+            }
+            finally { File.Delete(chromeKey); }
         }
 
         [Fact]
@@ -89,8 +111,8 @@ namespace StudyGuard.Tests
                 Apply(main);
 
                 var pac = File.ReadAllLines(Pac);
-                Assert.Contains("  if (dnsDomainIs(h, \"kids.example.jp\") || shExpMatch(h, \"*.kids.example.jp\")) return \"DIRECT\";", pac);
-                Assert.Contains("  if (dnsDomainIs(h, \"school.example.org\") || shExpMatch(h, \"*.school.example.org\")) return \"DIRECT\";", pac);
+                Assert.Contains("  if (h == \"kids.example.jp\" || shExpMatch(h, \"*.kids.example.jp\")) return \"DIRECT\";", pac);
+                Assert.Contains("  if (h == \"school.example.org\" || shExpMatch(h, \"*.school.example.org\")) return \"DIRECT\";", pac);
                 Assert.Equal(4, pac.Count(l => l.Contains("return")));
                 Assert.Equal("  return \"HTTPS 0.0.0.0:0; PROXY 0.0.0.0:0\";", pac[pac.Length - 2]);
                 Assert.Equal("file:///" + Pac, AutoConfigUrl());
