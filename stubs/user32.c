@@ -1,5 +1,5 @@
 /* Stand-in for Windows' user32.dll, which Mono on Linux does not have.
- * It holds only the five functions that BlueLightOverlay (src/UtilitiesForm.cs) calls:
+ * It holds only the five functions that BlueLightOverlay (src/KidFilter/UtilitiesForm.cs) calls:
  * the window-long pair keeps the value set for each window and index and gives it back,
  * SetLayeredWindowAttributes takes the alpha and reports success
  * (Xvfb has no compositor to blend it).
