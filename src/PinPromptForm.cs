@@ -11,7 +11,7 @@ namespace StudyGuard
 {
     public class PinPromptForm : Form
     {
-        private TextBox txt;
+        private TextBox txtPin;
         private Button btnOk;
         private Button btnCancel;
         private LinkLabel lnkForgot;
@@ -50,7 +50,7 @@ namespace StudyGuard
             this.Controls.Add(lblPin);
 
             // PIN入力
-            txt = new TextBox()
+            txtPin = new TextBox()
             {
                 BorderStyle = BorderStyle.FixedSingle,
                 UseSystemPasswordChar = true,
@@ -58,8 +58,8 @@ namespace StudyGuard
                 Width = 260,
                 Location = new Point(40, 116),
             };
-            txt.KeyPress += Txt_KeyPress;
-            this.Controls.Add(txt);
+            txtPin.KeyPress += TxtPin_KeyPress;
+            this.Controls.Add(txtPin);
 
             // エラー表示
             lblError = new Label()
@@ -106,7 +106,7 @@ namespace StudyGuard
             this.AcceptButton = btnOk;
             this.CancelButton = btnCancel;
 
-            this.Shown += (s, e) => { txt.Focus(); };
+            this.Shown += (s, e) => { txtPin.Focus(); };
         }
 
         // ヘッダーをパステル＋グラデに
@@ -138,7 +138,7 @@ namespace StudyGuard
             }
         }
 
-        private void Txt_KeyPress(object sender, KeyPressEventArgs e)
+        private void TxtPin_KeyPress(object sender, KeyPressEventArgs e)
         {
             // 数字以外は弾く（バックスペースやDel、Enterは許可）
             if (!char.IsControl(e.KeyChar) && !char.IsDigit(e.KeyChar)) e.Handled = true;
@@ -148,7 +148,7 @@ namespace StudyGuard
         {
             try
             {
-                if (PinManager.VerifyPin(txt.Text))
+                if (PinManager.VerifyPin(txtPin.Text))
                 {
                     Verified = true;
                     this.DialogResult = DialogResult.OK;
@@ -158,8 +158,8 @@ namespace StudyGuard
                 {
                     Verified = false;
                     lblError.Text = "PIN が違います。";
-                    txt.SelectAll();
-                    txt.Focus();
+                    txtPin.SelectAll();
+                    txtPin.Focus();
                 }
             }
             catch { }

@@ -7,9 +7,9 @@ namespace StudyGuard
 {
     public class PinSetupForm : Form
     {
-        private TextBox txt1, txt2;
+        private TextBox txtPin, txtPinConfirm;
         private Button btnOk, btnCancel;
-        private Label lblTitle, lbl1, lbl2;
+        private Label lblTitle, lblPin, lblPinConfirm;
         private LicenseState _lic;
 
         public PinSetupForm()
@@ -55,39 +55,39 @@ namespace StudyGuard
             };
             this.Controls.Add(lblTitle);
 
-            lbl1 = new Label { Text = "PIN", AutoSize = true, Location = new Point(28, 142), ForeColor = Color.FromArgb(70,70,90) };
-            txt1 = CreateModernTextBox();
-            txt1.Location = new Point(120, 136);
-            txt1.Width = 260;
-            txt1.UseSystemPasswordChar = true;
-            txt1.KeyPress += OnlyDigitKeyPress;
+            lblPin = new Label { Text = "PIN", AutoSize = true, Location = new Point(28, 142), ForeColor = Color.FromArgb(70,70,90) };
+            txtPin = CreateModernTextBox();
+            txtPin.Location = new Point(120, 136);
+            txtPin.Width = 260;
+            txtPin.UseSystemPasswordChar = true;
+            txtPin.KeyPress += OnlyDigitKeyPress;
 
-            lbl2 = new Label { Text = "PIN（確認）", AutoSize = true, Location = new Point(28, 186), ForeColor = Color.FromArgb(70,70,90) };
-            txt2 = CreateModernTextBox();
-            txt2.Location = new Point(120, 180);
-            txt2.Width = 260;
-            txt2.UseSystemPasswordChar = true;
-            txt2.KeyPress += OnlyDigitKeyPress;
+            lblPinConfirm = new Label { Text = "PIN（確認）", AutoSize = true, Location = new Point(28, 186), ForeColor = Color.FromArgb(70,70,90) };
+            txtPinConfirm = CreateModernTextBox();
+            txtPinConfirm.Location = new Point(120, 180);
+            txtPinConfirm.Width = 260;
+            txtPinConfirm.UseSystemPasswordChar = true;
+            txtPinConfirm.KeyPress += OnlyDigitKeyPress;
 
             btnOk = CreatePrimaryButton("保存");
             btnOk.Location = new Point(420, 172);
             btnOk.Click += (s, e) =>
             {
-                string p1 = NormalizePin(txt1.Text), p2 = NormalizePin(txt2.Text);
+                string p1 = NormalizePin(txtPin.Text), p2 = NormalizePin(txtPinConfirm.Text);
                 if (p1.Length < 4 || p1.Length > 12)
                 {
                     MessageBox.Show(this, "4〜12桁の数字で入力してください。", "StudyGuard", MessageBoxButtons.OK, MessageBoxIcon.Information);
-                    txt1.Focus(); txt1.SelectAll(); return;
+                    txtPin.Focus(); txtPin.SelectAll(); return;
                 }
                 if (p1 != p2)
                 {
                     MessageBox.Show(this, "確認用PINが一致しません。", "StudyGuard", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                    txt2.Focus(); txt2.SelectAll(); return;
+                    txtPinConfirm.Focus(); txtPinConfirm.SelectAll(); return;
                 }
                 if (!System.Text.RegularExpressions.Regex.IsMatch(p1, @"^[0-9]{4,12}$"))
                 {
                     MessageBox.Show(this, "数字のみを入力してください。", "StudyGuard", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                    txt1.Focus(); txt1.SelectAll(); return;
+                    txtPin.Focus(); txtPin.SelectAll(); return;
                 }
                 string email = (_lic != null && !string.IsNullOrEmpty(_lic.Email)) ? _lic.Email : "";
                 if (PinManager.SetPin(p1, email))
@@ -104,7 +104,7 @@ namespace StudyGuard
             btnCancel.Location = new Point(420, 212);
             btnCancel.Click += (s, e) => { this.DialogResult = DialogResult.Cancel; this.Close(); };
 
-            this.Controls.AddRange(new Control[] { lbl1, txt1, lbl2, txt2, btnOk, btnCancel });
+            this.Controls.AddRange(new Control[] { lblPin, txtPin, lblPinConfirm, txtPinConfirm, btnOk, btnCancel });
 
             // おまけ：メールリンク（ここでもメール登録できるようにしておく）
             var link = new LinkLabel

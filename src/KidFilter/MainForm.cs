@@ -38,7 +38,7 @@ namespace KidFilter
 
         private TextBox txtUrl;
         private Button btnAdd;
-        private Button btnDiag;
+        private Button btnUtilities;
         private Button btnHardReset;
         private Button btnSaveApply;
         private Button btnExit;
@@ -272,7 +272,7 @@ namespace KidFilter
                 Anchor=AnchorStyles.Top|AnchorStyles.Left|AnchorStyles.Right
             };
             cardBlock.Controls.Add(listSites);
-            Label lbl1 = new Label(){Text="URL/ドメインを追加:", AutoSize=true, Font=new Font("Yu Gothic UI",10f), Location=new Point(20,214)}; cardBlock.Controls.Add(lbl1);
+            Label lblUrl = new Label(){Text="URL/ドメインを追加:", AutoSize=true, Font=new Font("Yu Gothic UI",10f), Location=new Point(20,214)}; cardBlock.Controls.Add(lblUrl);
             txtUrl = new TextBox(){Font=new Font("Yu Gothic UI",10f), Location=new Point(150,210), Width=500}; cardBlock.Controls.Add(txtUrl);
             btnAdd = StyleButtonSecondary(new Button());
             btnAdd.Text="追加";
@@ -394,15 +394,15 @@ namespace KidFilter
             cardWhitelist.Controls.Add(btnExportCsvWL);
 
             // Footer
-            btnDiag = StyleButtonSecondary(new Button());
-            btnDiag.Text = "ブルーライトカット";
-            btnDiag.Size = new Size(170, 36);
-            btnDiag.Location = new Point(24, 700);
-            btnDiag.Anchor = AnchorStyles.Bottom | AnchorStyles.Left;
-            btnDiag.Click += delegate {
+            btnUtilities = StyleButtonSecondary(new Button());
+            btnUtilities.Text = "ブルーライトカット";
+            btnUtilities.Size = new Size(170, 36);
+            btnUtilities.Location = new Point(24, 700);
+            btnUtilities.Anchor = AnchorStyles.Bottom | AnchorStyles.Left;
+            btnUtilities.Click += delegate {
                 using (UtilitiesForm f = new UtilitiesForm()) { f.StartPosition = FormStartPosition.CenterParent; f.ShowDialog(this); }
             };
-            this.Controls.Add(btnDiag);
+            this.Controls.Add(btnUtilities);
 
             btnHardReset = StyleButtonSecondary(new Button());
             btnHardReset.Text = "全解除";

@@ -12,7 +12,7 @@ namespace KidFilter
     {
         private CheckBox chkBlue;
         private TrackBar trbBlue;
-        private Label lbl;
+        private Label lblIntensity;
 
         public UtilitiesForm()
         {
@@ -30,7 +30,7 @@ namespace KidFilter
                 else BlueLightOverlay.Disable();
             };
 
-            lbl = new Label { Text = "強度:", Location = new Point(16, 60), AutoSize = true };
+            lblIntensity = new Label { Text = "強度:", Location = new Point(16, 60), AutoSize = true };
             trbBlue = new TrackBar { Minimum = 0, Maximum = 100, TickFrequency = 10, Value = 25, Width = 360, Location = new Point(60, 50) };
             trbBlue.Scroll += (s, e) =>
             {
@@ -38,7 +38,7 @@ namespace KidFilter
             };
 
             Controls.Add(chkBlue);
-            Controls.Add(lbl);
+            Controls.Add(lblIntensity);
             Controls.Add(trbBlue);
         }
     }
