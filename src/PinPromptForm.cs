@@ -1,11 +1,7 @@
 using System;
 using System.Drawing;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using System.Drawing.Drawing2D;
-using System.Security.Cryptography;
-using System.Management;
-using StudyGuard;
 
 namespace StudyGuard
 {

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Text.RegularExpressions;
 using System.Collections.Generic;
-using System.Web.Script.Serialization;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Windows.Forms;
@@ -598,11 +597,11 @@ namespace KidFilter
             {
                 bool on = state.BlockMap.ContainsKey(kv.Key) && state.BlockMap[kv.Key];
                 if (!on) continue;
-                foreach (var dom in kv.Value) { var d = dom; set.Add(d); }
+                foreach (var dom in kv.Value) set.Add(dom);
             }
             foreach (var kv in state.CustomBlockMap) if (kv.Value) set.Add(kv.Key);
             var extra = new List<string>();
-            foreach (var d in set) { var dd = d; if (!dd.StartsWith("www.", StringComparison.OrdinalIgnoreCase)) extra.Add("www." + dd); }
+            foreach (var d in set) { if (!d.StartsWith("www.", StringComparison.OrdinalIgnoreCase)) extra.Add("www." + d); }
             foreach (var z in extra) set.Add(z);
             return new List<string>(set);
         }
@@ -649,8 +648,7 @@ namespace KidFilter
                     string[] lines = File.ReadAllLines(GetWLPath());
                     for (int i = 0; i < lines.Length; i++)
                     {
-                        string raw = lines[i];
-                        string d = (raw == null ? "" : raw).Trim();
+                        string d = (lines[i] ?? "").Trim();
                         if (d.Length > 0) lstWhitelist.Items.Add(d);
                     }
                 }

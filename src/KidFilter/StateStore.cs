@@ -245,9 +245,7 @@ namespace KidFilter
             },
             new INTERNET_PER_CONN_OPTION() {
                 dwOption = INTERNET_PER_CONN_AUTOCONFIG_URL,
-                Value = new INTERNET_PER_CONN_OPTION_Union { pszValue = (
-                    default(IntPtr)
-                )}
+                Value = new INTERNET_PER_CONN_OPTION_Union { pszValue = IntPtr.Zero }
             },
         };
                 // 文字列は Unmanaged に置いて pszValue に設定
